@@ -125,7 +125,7 @@ namespace Dalberex
             BuildWindow(uninstall);
             if (shot) { ShotPage(argv[si + 2]); RenderToPng(argv[si + 1]); return 0; }
             app.Run(win);
-            return 0;
+            return Environment.ExitCode;
         }
 
         // ===================== окно =====================
