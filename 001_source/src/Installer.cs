@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using System.Collections.Generic;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Principal;
@@ -17,5 +18,20 @@ namespace Dalberex
         public long size;
     }
 
-    public class Config { public string packUrl="", manifestUrl="", filesUrl="", removeUrl="", exe="gta_sa.exe"; }
+    // config.json сайта: его читают и установщик, и лаунчер
+    public class Config
+    {
+        public string packUrl="", manifestUrl="", filesUrl="", removeUrl="", exe="gta_sa.exe";
+        public string tagline="", latest="", launcherUrl="", mirror="", args="", tokenArg="", gfx="";
+        public List<ServerInfo> servers = new List<ServerInfo>();
+        public List<string> news = new List<string>();
+        public List<string> inject;
+    }
+
+    public class ServerInfo
+    {
+        public string name = "";
+        public string host = "";
+        public int port;
+    }
 }
