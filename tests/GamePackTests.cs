@@ -15,7 +15,7 @@ namespace Dalberex.Tests
             { "models/gta3.img", "модели" },
         };
 
-        static string NewDir() { return Path.Combine(Path.GetTempPath(), "dalberex-test-" + Guid.NewGuid().ToString("N")); }
+        internal static string NewDir() { return Path.Combine(Path.GetTempPath(), "dalberex-test-" + Guid.NewGuid().ToString("N")); }
 
         static void AssertFiles(string dir, Dictionary<string, string> files)
         {

@@ -6,12 +6,7 @@ namespace Dalberex.Tests
 {
     public class LauncherTests
     {
-        static string NewDir()
-        {
-            string d = Path.Combine(Path.GetTempPath(), "dalberex-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(d);
-            return d;
-        }
+        static string NewDir() { return Directory.CreateDirectory(GamePackTests.NewDir()).FullName; }
 
         [Fact]
         public void LauncherCrash_AppendsVersionAndExceptionToTheFile()
