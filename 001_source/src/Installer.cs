@@ -22,7 +22,7 @@ namespace Dalberex
     public class Config
     {
         public string packUrl="", manifestUrl="", filesUrl="", removeUrl="", exe="gta_sa.exe";
-        public string tagline="", latest="", launcherUrl="", mirror="", args="", tokenArg="", gfx="";
+        public string tagline="", latest="", launcherUrl="", launcherSha1="", mirror="", args="", tokenArg="", gfx="";
         public List<ServerInfo> servers = new List<ServerInfo>();
         public List<string> news = new List<string>();
         public List<string> inject;

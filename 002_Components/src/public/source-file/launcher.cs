@@ -378,6 +378,8 @@ namespace Dalberex
                             using (var src = await resp.Content.ReadAsStreamAsync())
                             using (var o = File.Create(tmp)) await src.CopyToAsync(o);
                         }
+                        // Новый exe ставим, только если его sha1 совпал с указанным в config.json
+                        if (Sha1(tmp) != cfg.launcherSha1.ToLowerInvariant()) throw new InvalidDataException("файл скачался с ошибкой");
                         got = true; break;
                     }
                     catch (Exception e) { lastEx = e; try { if (File.Exists(tmp)) File.Delete(tmp); } catch { } }
