@@ -873,7 +873,7 @@ namespace Dalberex
                     if (rgbRe != null) text = rgbRe.Replace(text, m => { string r; return rgb.TryGetValue(m.Groups[1].Value + "," + m.Groups[2].Value + "," + m.Groups[3].Value, out r) ? r : m.Value; });
                     foreach (var rule in rules)
                         if (!string.IsNullOrEmpty(rule.from) && RuleFits(rule.files, rel))
-                            text = rule.regex ? Regex.Replace(text, rule.from, AsBytes(rule.to)) : text.Replace(AsBytes(rule.from), AsBytes(rule.to));
+                            text = rule.regex ? Regex.Replace(text, AsBytes(rule.from), AsBytes(rule.to)) : text.Replace(AsBytes(rule.from), AsBytes(rule.to));
                     if (text == current) continue;
                     if (text != source && !File.Exists(backup))
                     {
