@@ -261,16 +261,18 @@ namespace Dalberex
                         {
                             var todo = job.Where(f => !ok.ContainsKey(f.p)).ToList();
                             if (todo.Count == 0) break;
+                            long pending = 0;
                             try
                             {
                                 bool viaMirror = mirrorBase != null && (UseMirror ? attempt % 3 != 0 : attempt % 2 == 0);
-                                RunJob(dir, viaMirror ? mirrorBase : baseUrl, idx, todo, ok, ref got);
+                                RunJob(dir, viaMirror ? mirrorBase : baseUrl, idx, todo, ok, ref got, ref pending);
                                 if (viaMirror) UseMirror = true;
                                 if (todo.Any(f => f.p.StartsWith("uiresources/", StringComparison.OrdinalIgnoreCase))) themeTouched = true;
                                 break;
                             }
                             catch (Exception e)
                             {
+                                Interlocked.Add(ref got, -pending); // недокачанный файл скачается заново — его байты из счёта убираем
                                 if (attempt >= 6) { fail = e.Message; break; }
                                 Thread.Sleep(1500 * attempt);
                                 attempt++;
@@ -346,7 +348,7 @@ namespace Dalberex
             using (var r = new StreamReader(resp.GetResponseStream(), System.Text.Encoding.UTF8)) return r.ReadToEnd();
         }
 
-        private static void RunJob(string dir, string baseUrl, PackIndex idx, List<PackFile> files, ConcurrentDictionary<string, string> ok, ref long got)
+        private static void RunJob(string dir, string baseUrl, PackIndex idx, List<PackFile> files, ConcurrentDictionary<string, string> ok, ref long got, ref long pending)
         {
             long start = files[0].o, end = files[files.Count - 1].o + files[files.Count - 1].c;
             using (var reader = new RangeReader(baseUrl, idx, start, end))
@@ -374,7 +376,7 @@ namespace Dalberex
                             // Из файла не должно выйти больше, чем записано в списке
                             if (done > f.s) throw new InvalidDataException("файл " + f.p + " больше ожидаемого");
                             long now = reader.Position;
-                            Interlocked.Add(ref got, now - from);
+                            Interlocked.Add(ref got, now - from); pending += now - from;
                             from = now;
                         }
                         lim.Drain();
@@ -385,7 +387,7 @@ namespace Dalberex
                             throw new InvalidDataException("файл " + f.p + " скачался с ошибкой");
                         }
                     }
-                    Interlocked.Add(ref got, reader.Position - from);
+                    Interlocked.Add(ref got, reader.Position - from); pending += reader.Position - from;
                     try { File.SetAttributes(dst, FileAttributes.Normal); } catch { }
                     try
                     {
@@ -398,7 +400,7 @@ namespace Dalberex
                         try { File.Delete(old); } catch { }
                     }
                     File.Move(part, dst);
-                    ok[f.p] = f.h;
+                    ok[f.p] = f.h; pending = 0;
                 }
             }
         }
