@@ -351,9 +351,9 @@ namespace Dalberex
             if (src != "" && string.Equals(Path.GetFullPath(src).TrimEnd('\\'), Path.GetFullPath(game).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) src = "";
             if (src != "")
             {
-                var need = await System.Threading.Tasks.Task.Run(() => CopyPlan(src, game).Sum(x => x.Item3));
                 try
                 {
+                    var need = await System.Threading.Tasks.Task.Run(() => CopyPlan(src, game).Sum(x => x.Item3));
                     var di = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(game)));
                     if (di.AvailableFreeSpace < need + (long)300 * 1024 * 1024)
                     { Error(string.Format("На диске {0} не хватает места для игры: нужно {1:0.0} ГБ, свободно {2:0.0} ГБ. Выберите другую папку игры.", di.Name, need / 1073741824.0, di.AvailableFreeSpace / 1073741824.0)); return; }
@@ -707,7 +707,7 @@ namespace Dalberex
                     list.Add(Tuple.Create(f, dstFile, fi.Length));
                 }
             }
-            catch { }
+            catch (Exception ex) { throw new IOException("папка " + src + " читается не вся: " + ex.Message, ex); } // иначе скопировалась бы только часть игры
             return list;
         }
 
