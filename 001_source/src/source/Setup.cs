@@ -767,14 +767,14 @@ namespace Dalberex
             var missing = new List<string>();
             try
             {
-                var win = Environment.GetFolderPath(Environment.Is64BitOperatingSystem ? Environment.SpecialFolder.SystemX86 : Environment.SpecialFolder.System);
+                var sys = Environment.GetFolderPath(Environment.Is64BitOperatingSystem ? Environment.SpecialFolder.SystemX86 : Environment.SpecialFolder.System);
                 var gameDir = Path.GetFullPath(game).TrimEnd('\\');
                 var dx = new[] { new[] { "d3dx9_25.dll", "Apr2005_d3dx9_25_x86.cab" }, new[] { "d3dx9_43.dll", "Jun2010_d3dx9_43_x86.cab" },
                     new[] { "d3dcompiler_43.dll", "Jun2010_D3DCompiler_43_x86.cab" } };
                 foreach (var d in dx)
                 {
                     // библиотека «стоит», только если есть у системы или лежит в папке самой игры
-                    if (File.Exists(Path.Combine(win, d[0]))) continue;
+                    if (File.Exists(Path.Combine(sys, d[0]))) continue;
                     if (File.Exists(Path.Combine(gameDir, d[0]))) continue;
                     // иначе распаковываем её из архива в папке libs\directx игры, если он там есть
                     var cab = Path.Combine(gameDir, "libs", "directx", d[1]);
@@ -784,7 +784,7 @@ namespace Dalberex
                       UseShellExecute = false, CreateNoWindow = true })) p.WaitForExit(60000); } } catch { }
                     if (!File.Exists(Path.Combine(gameDir, d[0]))) missing.Add("DirectX 9 (" + d[0] + ")");
                 }
-                if (!File.Exists(Path.Combine(win, "vcruntime140.dll")))
+                if (!File.Exists(Path.Combine(sys, "vcruntime140.dll")))
                     missing.Add("Visual C++ 2015–2022 x86");
             }
             catch { }
@@ -896,9 +896,9 @@ namespace Dalberex
             catch (Exception ex)
             {
                 busy = false;
-                var e0 = Find<TextBlock>("UnError");
-                e0.Text = "Не удалось удалить: " + ex.Message;
-                e0.Visibility = Visibility.Visible;
+                var err = Find<TextBlock>("UnError");
+                err.Text = "Не удалось удалить: " + ex.Message;
+                err.Visibility = Visibility.Visible;
                 return;
             }
             // сам установщик/деинсталлятор запущен из папки лаунчера — удалим его после выхода

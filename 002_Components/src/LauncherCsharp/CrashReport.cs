@@ -46,10 +46,10 @@ namespace Dalberex
                 }
                 foreach (string d in new string[] { "enbseries", "scripts", Path.Combine("dryveplus", "reshade") })
                     if (Directory.Exists(Path.Combine(gameDir, d))) inv.Append("[dir] ").Append(d).AppendLine();
-                var d2 = new Dictionary<string, string> { { "v", version }, { "nick", nick }, { "exit", "LAUNCH" }, { "code", gfx }, { "log", inv.ToString() }, { "nv", GpuNote } };
-                d2["hooks"] = Tail(Path.Combine(gameDir, "deformsync.log"), 25, 1900);
+                var report = new Dictionary<string, string> { { "v", version }, { "nick", nick }, { "exit", "LAUNCH" }, { "code", gfx }, { "log", inv.ToString() }, { "nv", GpuNote } };
+                report["hooks"] = Tail(Path.Combine(gameDir, "deformsync.log"), 25, 1900);
                 using (var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) })
-                    await http.PostAsync(Url, new StringContent(new JavaScriptSerializer().Serialize(d2), Encoding.UTF8, "application/json"));
+                    await http.PostAsync(Url, new StringContent(new JavaScriptSerializer().Serialize(report), Encoding.UTF8, "application/json"));
             }
             catch { }
         }
@@ -224,12 +224,12 @@ namespace Dalberex
             int mp = streams[5]; int mn = BitConverter.ToInt32(b, mp);
             for (int i = 0; i < mn; i++)
             {
-                ulong base64 = BitConverter.ToUInt64(b, mp + 4 + i * 16);
+                ulong rangeBase = BitConverter.ToUInt64(b, mp + 4 + i * 16);
                 int size = BitConverter.ToInt32(b, mp + 4 + i * 16 + 8), rva = BitConverter.ToInt32(b, mp + 4 + i * 16 + 12);
-                if (sp >= base64 && sp < base64 + (ulong)size)
+                if (sp >= rangeBase && sp < rangeBase + (ulong)size)
                 {
                     var f = new List<string>();
-                    for (int off = (int)(sp - base64); off + 4 <= size && off < (int)(sp - base64) + 8192 && f.Count < 16; off += 4)
+                    for (int off = (int)(sp - rangeBase); off + 4 <= size && off < (int)(sp - rangeBase) + 8192 && f.Count < 16; off += 4)
                     {
                         string r = resolve(BitConverter.ToUInt32(b, rva + off));
                         if (r != null && !f.Contains(r))

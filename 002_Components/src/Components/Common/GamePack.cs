@@ -424,7 +424,7 @@ namespace Dalberex
 
             private void Open()
             {
-                Close2();
+                CloseResponse();
                 int i = (int)(pos / idx.part);
                 if (i >= idx.parts.Count) throw new InvalidDataException("в списке игры нет части " + i);
                 long partStart = (long)i * idx.part;
@@ -456,7 +456,7 @@ namespace Dalberex
             public void SkipTo(long target)
             {
                 if (target < pos) throw new InvalidOperationException("назад в потоке нельзя");
-                if (target - pos > 4 << 20) { pos = target; Close2(); return; } // дальше дочитывать не выгоднее
+                if (target - pos > 4 << 20) { pos = target; CloseResponse(); return; } // дальше дочитывать не выгоднее
                 var b = new byte[64 * 1024];
                 while (pos < target)
                     if (Read(b, 0, (int)Math.Min(b.Length, target - pos)) <= 0) throw new EndOfStreamException();
@@ -472,14 +472,14 @@ namespace Dalberex
                 return n;
             }
 
-            private void Close2()
+            private void CloseResponse()
             {
                 try { if (body != null) body.Dispose(); } catch { }
                 try { if (resp != null) resp.Close(); } catch { }
                 body = null; resp = null;
             }
 
-            protected override void Dispose(bool disposing) { Close2(); base.Dispose(disposing); }
+            protected override void Dispose(bool disposing) { CloseResponse(); base.Dispose(disposing); }
             public override long Position { get { return pos; } set { throw new NotSupportedException(); } }
             public override bool CanRead { get { return true; } }
             public override bool CanSeek { get { return false; } }
