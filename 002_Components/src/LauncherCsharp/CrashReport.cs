@@ -36,7 +36,7 @@ namespace Dalberex
                     {
                         long len = new FileInfo(f).Length;
                         string tag = "";
-                        if ((ln == "d3d9.dll" || ln.EndsWith(".asi")))
+                        if (ln == "d3d9.dll" || ln.EndsWith(".asi"))
                         {
                             try { string s = Encoding.ASCII.GetString(File.ReadAllBytes(f)); if (s.Contains("ENBSeries")) tag = " ENB"; else if (s.Contains("ReShade")) tag = " ReShade"; }
                             catch { }
@@ -94,7 +94,7 @@ namespace Dalberex
                 if (exitCode == 0 && dmp == null && program == "" && sampE == null) return false;
                 d["v"] = version;
                 d["exit"] = "0x" + exitCode.ToString("X8");
-                d["build"] = (ReadSmall(Path.Combine(gameDir, "dryveplus", "build.txt"), 80)).Trim();
+                d["build"] = ReadSmall(Path.Combine(gameDir, "dryveplus", "build.txt"), 80).Trim();
                 if (d["build"] == "") d["build"] = "main";
                 d["nick"] = nick; d["server"] = server;
                 d["when"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
@@ -218,7 +218,7 @@ namespace Dalberex
             d["addr"] = "0x" + addr.ToString("X8");
             d["module"] = resolve(addr) ?? "(вне модулей)";
             // поток сбоя -> SP; стек не разворачиваем, а ищем адреса модулей в 8 КБ памяти над SP
-            int tc = BitConverter.ToInt32(b, (int)(ep + 8 + 152 + 4));
+            int tc = BitConverter.ToInt32(b, ep + 8 + 152 + 4);
             ulong sp = BitConverter.ToUInt32(b, tc + 196);
             if (!streams.ContainsKey(5)) return;
             int mp = streams[5]; int mn = BitConverter.ToInt32(b, mp);

@@ -110,7 +110,6 @@ namespace Dalberex
                         string have = BitConverter.ToString(SHA1.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(page))).Replace("-", "").ToLowerInvariant();
                         if (want == null || want != have) throw new InvalidDataException("список с запасного адреса не прошёл проверку");
                         UseMirror = true;
-                        want = null;
                     }
                     var parsed = Json.Deserialize<PackIndex>(page);
                     if (parsed == null || parsed.files == null || parsed.parts == null || parsed.part <= 0)
@@ -427,7 +426,7 @@ namespace Dalberex
                 CloseResponse();
                 int i = (int)(pos / idx.part);
                 if (i >= idx.parts.Count) throw new InvalidDataException("в списке игры нет части " + i);
-                long partStart = (long)i * idx.part;
+                long partStart = i * idx.part;
                 long partEnd = Math.Min(partStart + idx.parts[i].size, end);
                 var req = (HttpWebRequest)WebRequest.Create(baseUrl + idx.parts[i].n);
                 req.Timeout = 30000; req.ReadWriteTimeout = 60000;

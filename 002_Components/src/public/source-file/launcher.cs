@@ -218,7 +218,7 @@ namespace Dalberex
             Find<System.Windows.Controls.TextBox>("Nick").Text = "Ivan_Petrov";
             host.UpdateLayout();
 
-            int W = (int)(1000 + 40), H = (int)(600 + 40);
+            int W = 1000 + 40, H = 600 + 40;
             var rtb = new RenderTargetBitmap(W, H, 96, 96, PixelFormats.Pbgra32);
             rtb.Render(host);
             var enc = new PngBitmapEncoder(); enc.Frames.Add(BitmapFrame.Create(rtb));
@@ -557,7 +557,7 @@ namespace Dalberex
             int n = 0;
             foreach (var fe in files)
             {
-                int n2=n; n=n2+1;
+                n++;
                 string dst = Path.GetFullPath(Path.Combine(dir, fe.path.Replace('/', Path.DirectorySeparatorChar)));
                 if (!dst.StartsWith(full, StringComparison.OrdinalIgnoreCase)) continue; // защита от пути вне папки
                 bool ok = false;
@@ -612,7 +612,7 @@ namespace Dalberex
                                     {
                                         // Зависшее соединение иначе не выходит из чтения.
                                         var rt = src.ReadAsync(buf, 0, buf.Length);
-                                        if (await Task.WhenAny(rt, Task.Delay(45000)) != (Task)rt) { resp.Dispose(); rt.ContinueWith(x => { var _ = x.Exception; }); throw new IOException("загрузка зависла"); }
+                                        if (await Task.WhenAny(rt, Task.Delay(45000)) != rt) { resp.Dispose(); rt.ContinueWith(x => { var _ = x.Exception; }); throw new IOException("загрузка зависла"); }
                                         r = await rt;
                                         if (r <= 0) break;
                                         await o.WriteAsync(buf, 0, r);
