@@ -1027,12 +1027,5 @@ namespace Dalberex
             public Dictionary<string, string> colors = new Dictionary<string, string>();
             public List<ThemeRule> rules = new List<ThemeRule>();
         }
-
-        class FileEntry
-        {
-            public long size;
-            public string path = "";
-            public string sha1 = "";
-        }
     }
 }
